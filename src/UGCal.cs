@@ -38,12 +38,14 @@ namespace UGCal
 				UGCalMsg uMsg = null;
 
 				try{
-					// Zero lease and renew times give the marshalled object an unlimited lifetime.
+					// UGCalMsg.InitializeLifetimeService returns null, which gives the marshalled object an
+					// unlimited lifetime on every runtime; Mono does not read these zero times as unlimited.
 					// Without this the remoting lease would expire and later requests would fail.
 					LifetimeServices.LeaseTime = TimeSpan.Zero;
 					LifetimeServices.RenewOnCallTime = TimeSpan.Zero;
 					sc = new IpcServerChannel("remote");
-					ChannelServices.RegisterChannel(sc, true);
+					// Mono's IPC channel is not securable, so security is asked for only where the runtime has it.
+					ChannelServices.RegisterChannel(sc, Type.GetType("Mono.Runtime") == null);
 					uMsg = new UGCalMsg();
 					RemotingServices.Marshal(uMsg, "ugcalmsg", typeof(UGCalMsg));
 				}catch(Exception e){
@@ -73,7 +75,7 @@ namespace UGCal
 
 				try{
 					string ret;
-					ChannelServices.RegisterChannel(cc, true);
+					ChannelServices.RegisterChannel(cc, Type.GetType("Mono.Runtime") == null);
 					uMsg  = ( UGCalMsg ) Activator.GetObject( typeof( UGCalMsg ),"ipc://remote/ugcalmsg");
 					ret = uMsg.request(args);
 					System.Console.Write(ret);

@@ -91,6 +91,14 @@ namespace UGCal
 		}
 
         /// <summary>
+        /// A null lease: the object served by dochild lives as long as the process.
+        /// </summary>
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
+        /// <summary>
         /// Stores the three parallel arrays as given. GetCalendarList indexes all three by the
         /// titles' length, so they must be the same length.
         /// </summary>
