@@ -15,6 +15,7 @@ namespace UGCal.Tests
 	{
 		public readonly string Proxy;
 		private readonly Process server;
+		private readonly string data = Path.GetTempFileName();
 
 		public static int FreePort()
 		{
@@ -36,7 +37,6 @@ namespace UGCal.Tests
 			Func<int, string> day = n => DateTime.UtcNow.AddDays(n).ToString("yyyy-MM-dd");
 			string events = string.Join(",", Event("e1", "confirmed", day(1) + "T10:00:00Z", day(2)), Event("e2", "canceled", day(1) + "T10:00:00Z"),
 				Event("e3", "confirmed", day(20) + "T10:00:00Z"), Event("e4", "confirmed", day(3) + "T10:00:00Z"));
-			string data = Path.GetTempFileName();
 			File.WriteAllText(data, "{\"accounts\": [{\"id\": \"user@example.com\", \"password\": \"secret\", \"calendars\": ["
 				+ "{\"id\": \"work\", \"title\": \"仕事\", \"events\": [" + events + "]}, {\"id\": \"home\", \"title\": \"家族\", \"events\": []},"
 				+ "{\"id\": \"club\", \"title\": \"趣味\", \"events\": []}]},"
@@ -59,6 +59,7 @@ namespace UGCal.Tests
 		public void Dispose()
 		{
 			server.Kill();
+			File.Delete(data);
 		}
 	}
 
