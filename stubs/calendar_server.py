@@ -34,15 +34,16 @@ def element(parent, tag, text=None, namespace=ATOM, **attributes):
     return child
 
 
-def calendar_entry(feed, calendar):
-    entry = element(feed, "entry")
+def calendar_entry(calendar):
+    entry = ET.Element("{%s}entry" % ATOM)
     element(entry, "id", FEEDS + "default/allcalendars/full/" + calendar["id"])
     element(entry, "title", calendar["title"])
     element(entry, "content", src=FEEDS + calendar["id"] + "/private/full")
+    return entry
 
 
-def event_entry(feed, calendar, event, times):
-    entry = element(feed, "entry")
+def event_entry(calendar, event, times):
+    entry = ET.Element("{%s}entry" % ATOM)
     element(entry, "id", FEEDS + calendar["id"] + "/private/full/" + event["id"])
     element(entry, "title", event["title"])
     element(entry, "content", event.get("content", ""))
@@ -52,6 +53,7 @@ def event_entry(feed, calendar, event, times):
     element(entry, "where", namespace=GD, valueString=event.get("where", ""))
     for time in times:
         element(entry, "when", namespace=GD, startTime=time["start"], endTime=time["end"])
+    return entry
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -78,25 +80,24 @@ class Handler(BaseHTTPRequestHandler):
             return self.send_error(401)
         path = parts.path.strip("/").split("/")
         calendars = {calendar["id"]: calendar for calendar in account["calendars"]}
-        feed = ET.Element("{%s}feed" % ATOM)
-        adds = []
         if path == ["calendar", "feeds", "default", "allcalendars", "full"]:
-            adds = [(calendar_entry, (calendar,)) for calendar in account["calendars"]]
+            entries = [calendar_entry(calendar) for calendar in account["calendars"]]
         elif len(path) == 5 and path[:2] == ["calendar", "feeds"] and path[3:] == ["private", "full"] and path[2] in calendars:
             calendar = calendars[path[2]]
             low, high = query.get("start-min"), query.get("start-max")
+            entries = []
             for event in calendar["events"]:
                 times = [time for time in event["times"]
                          if (not high or moment(time["start"]) < moment(high))
                          and (not low or moment(time["end"]) > moment(low))]
                 if times:
-                    adds.append((event_entry, (calendar, event, times)))
+                    entries.append(event_entry(calendar, event, times))
         else:
             return self.send_error(404)
         start = int(query.get("start-index", "1"))
-        for add, arguments in adds[start - 1:start - 1 + self.page_size]:
-            add(feed, *arguments)
-        if start - 1 + self.page_size < len(adds):
+        feed = ET.Element("{%s}feed" % ATOM)
+        feed.extend(entries[start - 1:start - 1 + self.page_size])
+        if start - 1 + self.page_size < len(entries):
             query["start-index"] = str(start + self.page_size)
             element(feed, "link", rel="next", href=urlunsplit(parts._replace(query=urlencode(query))))
         body = ET.tostring(feed, encoding="utf-8", xml_declaration=True)
