@@ -11,7 +11,7 @@ namespace UGCal.Tests
 	/// <summary>Runs sgcal.exe under mono from the build's output folder, as the host does.</summary>
 	public class ChildProcessTests
 	{
-		internal static Process Start(params string[] args)
+		private static Process Start(params string[] args)
 		{
 			ProcessStartInfo info = new ProcessStartInfo("mono", "sgcal.exe " + string.Join(" ", args));
 			info.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
@@ -21,7 +21,7 @@ namespace UGCal.Tests
 			return Process.Start(info);
 		}
 
-		internal static string Run(params string[] args)
+		private static string Run(params string[] args)
 		{
 			using(Process p = Start(args)){
 				string output = p.StandardOutput.ReadToEnd();

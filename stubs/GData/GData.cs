@@ -120,19 +120,16 @@ namespace Google.GData.Calendar
 		/// <summary>Adds StartTime and EndTime, where set, as start-min and start-max (RFC 3339).</summary>
 		public override Uri RequestUri()
 		{
-			string uri = Uri.AbsoluteUri;
-			if(StartTime != DateTime.MinValue){
-				uri += (uri.IndexOf('?') < 0 ? "?" : "&") + "start-min=" + Rfc3339(StartTime);
-			}
-			if(EndTime != DateTime.MinValue){
-				uri += (uri.IndexOf('?') < 0 ? "?" : "&") + "start-max=" + Rfc3339(EndTime);
-			}
-			return new Uri(uri);
+			return new Uri(AddTime(AddTime(Uri.AbsoluteUri, "start-min", StartTime), "start-max", EndTime));
 		}
 
-		private static string Rfc3339(DateTime time)
+		private static string AddTime(string uri, string name, DateTime time)
 		{
-			return Uri.EscapeDataString(time.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture));
+			if(time == DateTime.MinValue){
+				return uri;
+			}
+			string rfc3339 = time.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
+			return uri + (uri.IndexOf('?') < 0 ? "?" : "&") + name + "=" + Uri.EscapeDataString(rfc3339);
 		}
 	}
 
