@@ -47,8 +47,8 @@ namespace UGCal
         }
 		/// <summary>
 		/// Sets State 2 while running and 201 with the entry text on success. It reads the
-		/// CalendarURIs set by a calendar list fetch or by add_calendar_list, and a null list
-		/// throws on this thread.
+		/// CalendarURIs set by a calendar list fetch or by add_calendar_list; with no list it sets
+		/// 104, and a failed page sets 105.
 		/// </summary>
 		public void Run_GetCalendarEntries()
         {
@@ -73,6 +73,10 @@ namespace UGCal
                 }
             }
             System.Console.WriteLine("ugcalmsg.State= "+ugcalmsg.State);
+            if(ugcalmsg.CalendarURIs == null){
+                ugcalmsg.State = 104;
+                return;
+            }
             foreach(string uri in ugcalmsg.CalendarURIs){
                 query.Uri = new Uri(uri);
                 // Window runs from now to entryEndTimeAddDays ahead. With the default of 10, an
@@ -120,9 +124,12 @@ namespace UGCal
                     }
             	    if(resultFeed.NextChunk != null){
                         query.Uri = new Uri(resultFeed.NextChunk);
-                        // Following pages are queried outside the try, so a failure here throws on
-                        // the thread without setting an error state.
-                        resultFeed = service.Query(query);
+                        try{
+                            resultFeed = service.Query(query);
+                        }catch(Exception){
+                            ugcalmsg.State = 105;
+                            return;
+                        }
                     }
                     else{
                         resultFeed = null;

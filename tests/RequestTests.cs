@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -177,6 +178,7 @@ namespace UGCal.Tests
 		{
 			msg.Id = "user@example.com";
 			msg.Pass = "secret";
+			Assert.Equal(104, Fetch("refresh_entries"));
 			Request("clear_calendar_list");
 			Request("add_calendar_list", "追加", Work, "1");
 			Request("add_calendar_list", "無効", "http://www.google.com/calendar/feeds/home/private/full", "0");
@@ -184,6 +186,29 @@ namespace UGCal.Tests
 			Assert.Equal("2\n追加\n" + Work + "\nTrue\n無効\nhttp://www.google.com/calendar/feeds/home/private/full\nFalse\n", Request("get_calendar_list"));
 			Assert.Equal(201, Fetch("refresh_entries"));
 			Assert.StartsWith("2\n" + Work + "\ne1\n", Request("get_calendar_entries"));
+		}
+
+		[Fact]
+		public void EntriesReport105WhenALaterPageFails()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() => {
+				for(int page = 1; page <= 2; page++){
+					using(TcpClient client = listener.AcceptTcpClient()){
+						StreamReader reader = new StreamReader(client.GetStream());
+						while(reader.ReadLine() != ""){}
+						string feed = "<feed xmlns='http://www.w3.org/2005/Atom'><link rel='next' href='" + Work + "?start-index=2'/></feed>";
+						byte[] reply = Encoding.UTF8.GetBytes((page == 1 ? "HTTP/1.1 200 OK\r\nContent-Length: " + feed.Length : "HTTP/1.1 500 Error\r\nContent-Length: 0")
+							+ "\r\nConnection: close\r\n\r\n" + (page == 1 ? feed : ""));
+						client.GetStream().Write(reply, 0, reply.Length);
+					}
+				}
+				listener.Stop();
+			}){IsBackground = true}.Start();
+			msg.ProxyAddress = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+			Request("add_calendar_list", "追加", Work, "1");
+			Assert.Equal(105, Fetch("refresh_entries"));
 		}
 
 		[Fact]
