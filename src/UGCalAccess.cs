@@ -206,8 +206,16 @@ namespace UGCal
                     i++;
                  }
             	if(resultFeed.NextChunk != null){
-					resultFeed = service.Query(new FeedQuery(resultFeed.NextChunk));
+					try{
+						resultFeed = service.Query(new FeedQuery(resultFeed.NextChunk));
 							//次のカレンダーリストをServerから取得する．
+					}catch (GDataRequestException){
+						ugcalmsg.State = 102;
+						return;
+					}catch (Exception){
+						ugcalmsg.State = 103;
+						return;
+					}
 				}
 				else{
 					resultFeed = null;
