@@ -193,14 +193,15 @@ namespace UGCal.Tests
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
+			string feed = "<feed xmlns='http://www.w3.org/2005/Atom'><link rel='next' href='" + Work + "?start-index=2'/></feed>";
+			string[] replies = {"HTTP/1.1 200 OK\r\nContent-Length: " + feed.Length + "\r\nConnection: close\r\n\r\n" + feed,
+				"HTTP/1.1 500 Error\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"};
 			new Thread(() => {
-				for(int page = 1; page <= 2; page++){
+				foreach(string text in replies){
 					using(TcpClient client = listener.AcceptTcpClient()){
 						StreamReader reader = new StreamReader(client.GetStream());
 						while(reader.ReadLine() != ""){}
-						string feed = "<feed xmlns='http://www.w3.org/2005/Atom'><link rel='next' href='" + Work + "?start-index=2'/></feed>";
-						byte[] reply = Encoding.UTF8.GetBytes((page == 1 ? "HTTP/1.1 200 OK\r\nContent-Length: " + feed.Length : "HTTP/1.1 500 Error\r\nContent-Length: 0")
-							+ "\r\nConnection: close\r\n\r\n" + (page == 1 ? feed : ""));
+						byte[] reply = Encoding.UTF8.GetBytes(text);
 						client.GetStream().Write(reply, 0, reply.Length);
 					}
 				}
